@@ -220,7 +220,7 @@ namespace NetDetect.Services
         /// Returns one entry per Up adapter that has a non-link-local, non-loopback IPv4; any
         /// failure yields the partial list.
         /// </summary>
-        public static List<(string Name, string Ip)> GetPhysicalIPv4Addresses()
+        public static List<(string Name, string IPv4)> GetPhysicalIPv4Addresses()
         {
             var list = new List<(string, string)>();
             try

@@ -133,7 +133,7 @@ public class MainForm : Form
         // Settings are loaded before any control is built, because the builders read initial
         // values from _settings.
         _settings = AppSettings.Load();
-        _networkMonitor = new NetworkMonitor();
+        _networkMonitor = new NetworkMonitor { AutoDetectActive = _settings.AutoDetect };
         _pingService = new PingService { TargetHost = _settings.PingTarget };
         _speedClient = new SpeedClient();
         _speedServer = new SpeedServer();
