@@ -141,7 +141,7 @@ public class SpeedClient
                 lastSeconds = seconds;
                 if (mbps > 0) samples.Add(mbps);
                 int remaining = Math.Max(0, config.DurationSeconds - (int)Math.Round(seconds));
-                ProgressTick?.Invoke(remaining, mbps, $"Enviando para {target}: {SpeedTestResult.FormatBandwidthShort(mbps)} ({remaining}s restantes, {config.ParallelThreads} threads)");
+                ProgressTick?.Invoke(remaining, mbps, $"Enviando dados para {target}: {remaining}s restantes ({config.ParallelThreads} threads)");
             }
             await upload;
             token.ThrowIfCancellationRequested();

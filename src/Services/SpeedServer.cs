@@ -105,11 +105,15 @@ public class SpeedServer : IDisposable
         session.RegisterDataStream(control.Client);
         ClientConnected?.Invoke(session.ClientEndpoint, session.ParallelThreads, session.DurationSeconds);
         LogMessage?.Invoke($"Cliente {session.ClientEndpoint} conectado: {session.DurationSeconds}s, {session.ParallelThreads} threads.");
-        await WriteLineAsync(stream, "OK");
         _ = Task.Run(() => SampleEachSecond(session));
 
         string? line = null;
-        try { line = await ReadLineAsync(stream); } catch { }
+        try
+        {
+            await WriteLineAsync(stream, "OK");
+            line = await ReadLineAsync(stream);
+        }
+        catch { }
         if (session.IsFinished) return; // cancelled by Stop
 
         _sessions.TryRemove(session.SessionId, out _);
