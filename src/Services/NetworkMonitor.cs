@@ -35,9 +35,13 @@ namespace NetDetect.Services
             get => _selectedAdapterId;
             set
             {
-                _selectedAdapterId = value;
-                _autoDetectActive = string.IsNullOrEmpty(value);
-                RefreshNow();
+                // Under the poll lock, so a poll already running can't overwrite the user's pin.
+                lock (_pollLock)
+                {
+                    _selectedAdapterId = value;
+                    _autoDetectActive = string.IsNullOrEmpty(value);
+                    RefreshNow();
+                }
             }
         }
 
@@ -59,16 +63,17 @@ namespace NetDetect.Services
             }
         }
         private bool _autoDetectActive = true;
+        private readonly object _pollLock = new object();
 
         public NetworkMonitor()
         {
             _pollingTimer = new System.Timers.Timer(600);
-            // Timer and NetworkChange callbacks can overlap, so two polls may run at once and
-            // share the transition fields.
-            _pollingTimer.Elapsed += (s, e) => PollNetworkState();
+            // Timer and NetworkChange callbacks can overlap; RefreshNow runs one poll at a time,
+            // since polls share the transition fields.
+            _pollingTimer.Elapsed += (s, e) => RefreshNow();
 
-            NetworkChange.NetworkAvailabilityChanged += (s, e) => RefreshNow();
-            NetworkChange.NetworkAddressChanged += (s, e) => RefreshNow();
+            NetworkChange.NetworkAvailabilityChanged += OnNetworkChanged;
+            NetworkChange.NetworkAddressChanged += OnNetworkChanged;
         }
 
         public void Start()
@@ -84,8 +89,11 @@ namespace NetDetect.Services
 
         public void RefreshNow()
         {
-            PollNetworkState();
+            lock (_pollLock)
+                PollNetworkState();
         }
+
+        private void OnNetworkChanged(object? sender, EventArgs e) => RefreshNow();
 
         /// <summary>
         /// Lists adapters with Up ones first, then wired before wireless, then by name. On any
@@ -517,6 +525,9 @@ namespace NetDetect.Services
 
         public void Dispose()
         {
+            // NetworkChange's events are static: unsubscribing lets the monitor go, and its polls end.
+            NetworkChange.NetworkAvailabilityChanged -= OnNetworkChanged;
+            NetworkChange.NetworkAddressChanged -= OnNetworkChanged;
             _pollingTimer.Dispose();
         }
     }

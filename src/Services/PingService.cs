@@ -19,7 +19,6 @@ namespace NetDetect.Services
     /// </summary>
     public class PingService : IDisposable
     {
-        private readonly Ping _ping = new Ping();
         private CancellationTokenSource? _cts;
         private Task? _workerTask;
         private string _targetHost = "8.8.8.8";
@@ -42,7 +41,9 @@ namespace NetDetect.Services
             // awaited and may finish its current ping.
             Stop();
             _cts = new CancellationTokenSource();
-            _workerTask = Task.Run(() => WorkerLoop(_cts.Token));
+            // Taken now: the lambda runs later, when Stop or another Start may have replaced _cts.
+            var token = _cts.Token;
+            _workerTask = Task.Run(() => WorkerLoop(token));
         }
 
         public void Stop()
@@ -57,13 +58,13 @@ namespace NetDetect.Services
 
         private async Task WorkerLoop(CancellationToken token)
         {
+            // One Ping per loop: a loop still finishing after a restart never sends on the new one's.
+            using var ping = new Ping();
             while (!token.IsCancellationRequested)
             {
                 try
                 {
-                    // Uses the shared Ping instance; a loop still finishing after a restart may
-                    // overlap a new send on it and land in the error branch.
-                    var reply = await _ping.SendPingAsync(_targetHost, _timeoutMs);
+                    var reply = await ping.SendPingAsync(_targetHost, _timeoutMs);
                     if (reply.Status == IPStatus.Success)
                     {
                         PingCompleted?.Invoke(this, new PingResultEventArgs
@@ -112,7 +113,6 @@ namespace NetDetect.Services
         public void Dispose()
         {
             Stop();
-            _ping.Dispose();
         }
     }
 }
